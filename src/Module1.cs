@@ -11,10 +11,6 @@ internal partial class Module1
     /// Native entry points. SuppressUnmanagedCodeSecurity skips the runtime's security stack walk
     /// on each call.
     /// </summary>
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void* @new(uint p0);
-
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe NPT_String* GetHeaderValue(NPT_HttpHeaders* p0, sbyte* p1);
@@ -37,27 +33,11 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int GetEntityInputStream(NPT_HttpEntity* p0, v* p1);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe NPT_Thread* ConstructThread(NPT_Thread* p0, [MarshalAs(UnmanagedType.U1)] bool p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe NPT_HttpRequest* ConstructHttpRequest(NPT_HttpRequest* p0, NPT_HttpUrl* p1, sbyte* p2, sbyte* p3);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void DestroyHttpRequest(NPT_HttpRequest* p0);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
     internal static extern uint GetRandomInteger();
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe NPT_MemoryStream* ConstructMemoryStream(NPT_MemoryStream* p0, uint p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -71,10 +51,6 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe NPT_String* ConcatStrings(NPT_String* p0, NPT_String* p1, sbyte* p2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void delete(void* p0);
-
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe NPT_String* ConstructString(NPT_String* p0, sbyte* p1);
@@ -86,14 +62,6 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int SetStringLength(NPT_String* p0, uint p1, [MarshalAs(UnmanagedType.U1)] bool p2);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void AssignString(NPT_String* p0, sbyte* p1, uint p2);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int CompareStrings(NPT_String* p0, sbyte* p1, [MarshalAs(UnmanagedType.U1)] bool p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -134,10 +102,6 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe NPT_String* CopyString(NPT_String* p0, NPT_String* p1);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe NPT_String* CopyString(NPT_String* p0, sbyte* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -172,29 +136,9 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* __RTDynamicCast(void* p0, int p1, void* p2, void* p3, int p4);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int NPT_StreamToStreamCopy(NPT_InputStream* p0, NPT_OutputStream* p1, ulong p2, ulong p3, ulong* p4);
-
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void __ExceptionPtrCopy(void* p0, void* p1);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe NPT_HttpClient* ConstructHttpClient(NPT_HttpClient* p0, NPT_HttpClient.Connector* p1);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void DestroyHttpClient(NPT_HttpClient* p0);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int SendRequest(NPT_HttpClient* p0, NPT_HttpRequest* p1, NPT_HttpResponse** p2);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int AbortHttpClient(NPT_HttpClient* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -211,10 +155,6 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe NPT_TimeStamp* ConstructTimeStamp(NPT_TimeStamp* p0, double p1);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe NPT_HttpUrl* ConstructHttpUrl(NPT_HttpUrl* p0, sbyte* p1, [MarshalAs(UnmanagedType.U1)] bool p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]

@@ -16,6 +16,43 @@ namespace IDMUSBControllerWrapper
         private unsafe JALNETIX_USBController* m_controller;
         private IDMUSBControllerDelegate m_delegate;
 
+        /// <summary>
+        /// Builds the native controller and subscribes it to usbmuxd; device apps are reported to
+        /// controllerDelegate on libusbmuxd's thread, possibly before this returns.
+        /// </summary>
+        public unsafe IDMUSBController(IDMUSBControllerDelegate controllerDelegate)
+        {
+            this.controllerDelegate = controllerDelegate;
+            JALNETIX_USBController* controller = (JALNETIX_USBController*) Module1.@new(16);
+            Module1.ConstructDeviceMap((cl*) controller);
+            ManagedDeviceDelegateWrapper* wrapper = (ManagedDeviceDelegateWrapper*) Module1.@new(8);
+            *((int*) wrapper) = 0;
+            Module1.AllocControllerHandle((cw*) ((byte*) wrapper + 4), this);
+            Module1.SetControllerDelegate(controller, (JALNETIX_USBControllerDelegate*) wrapper);
+            this.m_controller = controller;
+            Module1.usbmuxd_subscribe(Module1.usbMuxEventCallback, controller);
+        }
+
+        /// <summary>
+        /// Unsubscribes, then frees the device map, the wrapper with its handle and the controller.
+        /// Later calls do nothing.
+        /// </summary>
+        private unsafe void destructor()
+        {
+            JALNETIX_USBController* controller = this.m_controller;
+            if (controller == null)
+            {
+                return;
+            }
+            Module1.tv(controller);
+            Module1.ClearDeviceMap((cl*) controller);
+            ManagedDeviceDelegateWrapper* wrapper = (ManagedDeviceDelegateWrapper*) Module1.GetControllerDelegate(controller);
+            Module1.FreeControllerHandle((cw*) ((byte*) wrapper + 4));
+            Module1.delete(wrapper);
+            Module1.delete(controller);
+            this.m_controller = null;
+        }
+
         private void ReleaseController()
         {
             this.destructor();
