@@ -32,6 +32,17 @@ internal partial class Module1
     [DllImport("libusbmuxd.so.6")]
     internal static extern int usbmuxd_disconnect(int sfd);
 
+    /// <summary>
+    /// Zeroes size bytes, a multiple of 4, as value-initialization does.
+    /// </summary>
+    internal static unsafe void ClearBlock(void* b, uint size)
+    {
+        for (uint i = 0; i < size; i += 4)
+        {
+            *((int*) ((byte*) b + i)) = 0;
+        }
+    }
+
     internal static unsafe void AssignString(NPT_String* b, string s)
     {
         IntPtr chars = Marshal.StringToHGlobalAnsi(s);

@@ -33,14 +33,6 @@ internal partial class Module1
         poll(pollfd, new UIntPtr(1), -1);
     }
 
-    internal static unsafe void ClearBlock(void* b, uint size)
-    {
-        for (uint i = 0; i < size; i += 4)
-        {
-            *((int*) ((byte*) b + i)) = 0;
-        }
-    }
-
     /// <summary>
     /// A new buffer holds the length at 0, the allocated size at 4, then the characters and a zero.
     /// The old buffer is freed only after the copy, so s may point into it. No characters give the
