@@ -212,8 +212,7 @@ namespace UsbmuxdStandIn
                     byte[] data = File.ReadAllBytes(files[next]);
                     string extension = Path.GetExtension(files[next]).ToLowerInvariant();
                     string type = extension == ".png" ? "image/png" : (extension == ".jpg" || extension == ".jpeg") ? "image/jpeg" : "application/octet-stream";
-                    socket.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: " + type + "\r\nContent-Length: " + data.Length + "\r\n\r\n"));
-                    socket.Send(data);
+                    socket.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: " + type + "\r\nContent-Length: " + data.Length + "\r\n\r\n").Concat(data).ToArray());
                 }
             }
             catch (SocketException)
