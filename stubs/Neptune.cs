@@ -23,14 +23,17 @@ internal partial class Module1
 
     /// <summary>
     /// Waits until the socket is readable (POLLIN, 1) or writable (POLLOUT, 4), or shut down:
-    /// libusbmuxd hands out non-blocking sockets.
+    /// libusbmuxd hands out non-blocking sockets. A signal, such as the runtime's collector
+    /// stopping the thread, interrupts poll, which then waits again.
     /// </summary>
     private static unsafe void WaitForSocket(int socket, int events)
     {
         int* pollfd = stackalloc int[2];
         pollfd[0] = socket;
         pollfd[1] = events;
-        poll(pollfd, new UIntPtr(1), -1);
+        while (poll(pollfd, new UIntPtr(1), -1) < 0)
+        {
+        }
     }
 
     /// <summary>
