@@ -131,7 +131,7 @@ internal partial class Module1
             return b;
         }
         AssignString((NPT_String*) ((byte*) b + 4), url, (uint) schemeEnd);
-        *((int*) ((byte*) b + 8)) = (string.Compare(text, 0, "http", 0, 4, StringComparison.OrdinalIgnoreCase) == 0 && schemeEnd == 4) ? 1 : 0;
+        *((int*) ((byte*) b + 8)) = text.Substring(0, schemeEnd).Equals("http", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
         int hostStart = schemeEnd + 3;
         int pathStart = text.IndexOfAny(new[] { '/', '?', '#' }, hostStart);
         if (pathStart < 0)
