@@ -98,12 +98,12 @@ internal partial class Module1
     /// <summary>
     /// The map entry whose key equals key, else null.
     /// </summary>
-    internal static unsafe cl.Entry* vh(cl* b, NPT_String* key)
+    internal static unsafe DeviceMap.Entry* vh(DeviceMap* b, NPT_String* key)
     {
         ListHandle.Iterator position;
         for (GetEntryListFirst(GetDeviceEntries(b), &position); IsEntryIteratorValid(&position); *((int*) &position) = *((int*) (*((int*) &position))))
         {
-            cl.Entry* entry = (cl.Entry*) (*((int*) GetIteratorEntry(&position)));
+            DeviceMap.Entry* entry = (DeviceMap.Entry*) (*((int*) GetIteratorEntry(&position)));
             if (StringEquals(GetEntryKey(entry), (sbyte*) (*((int*) key))))
             {
                 return entry;
@@ -115,18 +115,18 @@ internal partial class Module1
     /// <summary>
     /// Entry destructor: the key, then the DeviceInfo's name and apps.
     /// </summary>
-    internal static unsafe void vj(cl.Entry* b)
+    internal static unsafe void vj(DeviceMap.Entry* b)
     {
         FreeStringBuffer(GetEntryKey(b));
         FreeStringBuffer((NPT_String*) ((byte*) b + 8));
-        DestroyAppInfoArray((ck*) ((byte*) b + 12));
+        DestroyAppInfoArray((AppInfoArray*) ((byte*) b + 12));
     }
 
     /// <summary>
     /// Reserves room for count items: the items move to a larger allocation, copied with to, and
     /// the old ones are destroyed and deleted.
     /// </summary>
-    internal static unsafe int vp(ck* b, uint count)
+    internal static unsafe int vp(AppInfoArray* b, uint count)
     {
         if (count <= (uint) (*((int*) b)))
         {
@@ -148,7 +148,7 @@ internal partial class Module1
     /// <summary>
     /// Destroys each item and sets the count to 0; the allocation stays.
     /// </summary>
-    internal static unsafe void vq(ck* b)
+    internal static unsafe void vq(AppInfoArray* b)
     {
         for (uint i = 0; i < GetAppInfoCount(b); i++)
         {
@@ -160,7 +160,7 @@ internal partial class Module1
     /// <summary>
     /// Appends an item that holds the entry pointer.
     /// </summary>
-    internal static unsafe int vr(ListHandle* b, cl.Entry** data)
+    internal static unsafe int vr(ListHandle* b, DeviceMap.Entry** data)
     {
         AppendListItem(b, ConstructEntryItem((ListHandle.Item*) @new(12), data));
         return 0;
@@ -223,7 +223,7 @@ internal partial class Module1
         *((int*) &info) = handle;
         NPT_String* name = ConstructString((NPT_String*) ((byte*) &info + 4));
         AssignString(name, udid);
-        ck* apps = ConstructAppInfoArray((ck*) ((byte*) &info + 8));
+        AppInfoArray* apps = ConstructAppInfoArray((AppInfoArray*) ((byte*) &info + 8));
         if (*((int*) @event) == 1)
         {
             JALNETIX_USBController.DeviceAppInfo app;
@@ -243,13 +243,13 @@ internal partial class Module1
             FreeStringBuffer(url);
             if (GetAppInfoCount(apps) != 0)
             {
-                cl.Entry* entry = vh((cl*) b, name);
+                DeviceMap.Entry* entry = vh((DeviceMap*) b, name);
                 if (entry == null)
                 {
-                    entry = (cl.Entry*) @new(24);
+                    entry = (DeviceMap.Entry*) @new(24);
                     ClearBlock(entry, 24);
                     CopyString(GetEntryKey(entry), name);
-                    vr(GetDeviceEntries((cl*) b), &entry);
+                    vr(GetDeviceEntries((DeviceMap*) b), &entry);
                 }
                 SetEntryValue(entry, &info);
             }
@@ -257,22 +257,22 @@ internal partial class Module1
         else if (*((int*) @event) == 2)
         {
             JALNETIX_USBController.DeviceInfo* found = null;
-            if (GetDeviceInfo((cl*) b, name, &found) == 0)
+            if (GetDeviceInfo((DeviceMap*) b, name, &found) == 0)
             {
-                ck* foundApps = (ck*) ((byte*) found + 8);
+                AppInfoArray* foundApps = (AppInfoArray*) ((byte*) found + 8);
                 for (uint i = 0; i < GetAppInfoCount(foundApps); i++)
                 {
                     ForwardDeviceRemoved(wrapper, (sbyte*) (*((int*) ((byte*) GetAppInfoAt(foundApps, i) + 4))));
                 }
-                cl.Entry* entry = (cl.Entry*) ((byte*) found - 4);
+                DeviceMap.Entry* entry = (DeviceMap.Entry*) ((byte*) found - 4);
                 ListHandle.Iterator position;
-                GetEntryListFirst(GetDeviceEntries((cl*) b), &position);
+                GetEntryListFirst(GetDeviceEntries((DeviceMap*) b), &position);
                 while (*((int*) GetIteratorEntry(&position)) != (int) entry)
                 {
                     *((int*) &position) = *((int*) (*((int*) &position)));
                 }
                 DeleteEntry(null, entry);
-                EraseEntry(GetDeviceEntries((cl*) b), &position);
+                EraseEntry(GetDeviceEntries((DeviceMap*) b), &position);
             }
         }
         FreeStringBuffer(name);
@@ -313,7 +313,7 @@ internal partial class Module1
                 break;
             }
             NPT_HttpEntity* entity = GetMessageEntity((NPT_HttpMessage*) response);
-            v* input = ConstructInputStreamReference((v*) @new(8));
+            InputStreamReference* input = ConstructInputStreamReference((InputStreamReference*) @new(8));
             NPT_MemoryStream* memory = ConstructMemoryStream((NPT_MemoryStream*) @new(20), 0);
             ulong copied = 0;
             result = NPT_FAILURE;

@@ -73,7 +73,7 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe ae* SplitString(NPT_String* p0, ae* p1, sbyte* p2);
+    internal static extern unsafe StringList* SplitString(NPT_String* p0, StringList* p1, sbyte* p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -110,7 +110,7 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe NPT_BufferedInputStream* ConstructBufferedInputStream(NPT_BufferedInputStream* p0, v* p1, uint p2);
+    internal static extern unsafe NPT_BufferedInputStream* ConstructBufferedInputStream(NPT_BufferedInputStream* p0, InputStreamReference* p1, uint p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -369,48 +369,48 @@ internal partial class Module1
     /// A reference holder is two words, and both are zero when there is no object. The null checks
     /// test only the first word.
     /// </summary>
-    internal static unsafe v* ConstructInputStreamReference(v* b)
+    internal static unsafe InputStreamReference* ConstructInputStreamReference(InputStreamReference* b)
     {
         *(int*) b = 0;
         *(int*) ((byte*) b + 4) = 0;
         return b;
     }
 
-    internal static unsafe NPT_InputStream* GetInputStream(v* b)
+    internal static unsafe NPT_InputStream* GetInputStream(InputStreamReference* b)
     {
         return (NPT_InputStream*) (*((int*) b));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsInputStreamNull(v* b)
+    internal static unsafe bool IsInputStreamNull(InputStreamReference* b)
     {
         return (0 == (*((int*) b)));
     }
 
-    internal static unsafe NPT_BufferedInputStream* GetBufferedStream(ac* b)
+    internal static unsafe NPT_BufferedInputStream* GetBufferedStream(BufferedStreamReference* b)
     {
         return (NPT_BufferedInputStream*) (*((int*) b));
     }
 
-    internal static unsafe NPT_BufferedInputStream* GetBufferedStreamPointer(ac* b)
+    internal static unsafe NPT_BufferedInputStream* GetBufferedStreamPointer(BufferedStreamReference* b)
     {
         return (NPT_BufferedInputStream*) (*((int*) b));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsBufferedStreamNull(ac* b)
+    internal static unsafe bool IsBufferedStreamNull(BufferedStreamReference* b)
     {
         return (0 == (*((int*) b)));
     }
 
-    internal static unsafe w* ConstructOutputStreamReference(w* b)
+    internal static unsafe OutputStreamReference* ConstructOutputStreamReference(OutputStreamReference* b)
     {
         *(int*) b = 0;
         *(int*) ((byte*) b + 4) = 0;
         return b;
     }
 
-    internal static unsafe uint GetStringListCount(ae* b)
+    internal static unsafe uint GetStringListCount(StringList* b)
     {
         return (uint) (*((int*) b));
     }
@@ -420,20 +420,20 @@ internal partial class Module1
         return (uint) (*((int*) b));
     }
 
-    internal static unsafe ag* ConstructSocketReference(ag* b)
+    internal static unsafe SocketReference* ConstructSocketReference(SocketReference* b)
     {
         *(int*) b = 0;
         *(int*) ((byte*) b + 4) = 0;
         return b;
     }
 
-    internal static unsafe NPT_Socket* GetSocket(ag* b)
+    internal static unsafe NPT_Socket* GetSocket(SocketReference* b)
     {
         return (NPT_Socket*) (*((int*) b));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsSocketNull(ag* b)
+    internal static unsafe bool IsSocketNull(SocketReference* b)
     {
         return (0 == (*((int*) b)));
     }
@@ -442,18 +442,18 @@ internal partial class Module1
     /// The iterator takes the head node at offset 4. A null head gives an iterator that
     /// IsUrlIteratorValid reports as invalid.
     /// </summary>
-    internal static unsafe y.Iterator* GetUrlListFirst(y* b, y.Iterator* c)
+    internal static unsafe UrlList.Iterator* GetUrlListFirst(UrlList* b, UrlList.Iterator* c)
     {
         *(int*) c = *((int*) ((byte*) b + 4));
         return c;
     }
 
-    internal static unsafe NPT_MemoryStream* GetMemoryStream(ah* b)
+    internal static unsafe NPT_MemoryStream* GetMemoryStream(MemoryStreamReference* b)
     {
         return (NPT_MemoryStream*) (*((int*) b));
     }
 
-    internal static unsafe NPT_MemoryStream* GetMemoryStreamPointer(ah* b)
+    internal static unsafe NPT_MemoryStream* GetMemoryStreamPointer(MemoryStreamReference* b)
     {
         return (NPT_MemoryStream*) (*((int*) b));
     }
@@ -461,13 +461,13 @@ internal partial class Module1
     /// <summary>
     /// The URL payload starts 8 bytes into the node.
     /// </summary>
-    internal static unsafe NPT_HttpUrl* GetIteratorUrl(y.Iterator* b)
+    internal static unsafe NPT_HttpUrl* GetIteratorUrl(UrlList.Iterator* b)
     {
         return (NPT_HttpUrl*) ((*((int*) b)) + 8);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsUrlIteratorValid(y.Iterator* b)
+    internal static unsafe bool IsUrlIteratorValid(UrlList.Iterator* b)
     {
         int num;
         if (0 == (*((int*) b)))
@@ -481,13 +481,13 @@ internal partial class Module1
         return (0 != num);
     }
 
-    internal static unsafe y.Iterator* ConstructUrlIterator(y.Iterator* b, y.Item* item)
+    internal static unsafe UrlList.Iterator* ConstructUrlIterator(UrlList.Iterator* b, UrlList.Item* item)
     {
         *((int*) b) = (int) item;
         return b;
     }
 
-    internal static unsafe void ClearItemList(ae* b)
+    internal static unsafe void ClearItemList(StringList* b)
     {
         FreeItemList(b);
     }
@@ -496,10 +496,10 @@ internal partial class Module1
     /// Walks index links from the head, so the cost grows with index. An index at or above the
     /// count returns -20005 and leaves data untouched. Otherwise the string is copied into data.
     /// </summary>
-    internal static unsafe int GetStringAt(ae* b, uint index, NPT_String* data)
+    internal static unsafe int GetStringAt(StringList* b, uint index, NPT_String* data)
     {
         NPT_String* numPtr;
-        ae.Item* numPtr2 = (ae.Item*) (*((int*) ((byte*) b + 4)));
+        StringList.Item* numPtr2 = (StringList.Item*) (*((int*) ((byte*) b + 4)));
         if (index < ((uint) (*((int*) b))))
         {
             if (index != 0)
@@ -507,7 +507,7 @@ internal partial class Module1
                 do
                 {
                     index--;
-                    numPtr2 = (ae.Item*) (*((int*) numPtr2));
+                    numPtr2 = (StringList.Item*) (*((int*) numPtr2));
                 }
                 while (index != 0);
             }
@@ -557,26 +557,26 @@ internal partial class Module1
     /// list, at offset 8 of its node, is passed to tb in list order.
     /// </summary>
     [SpecialName]
-    internal static unsafe y* ConstructUrlList(y* b, y* list)
+    internal static unsafe UrlList* ConstructUrlList(UrlList* b, UrlList* list)
     {
         *(int*) b = 0;
         *(int*) ((byte*) b + 4) = 0;
         *(int*) ((byte*) b + 8) = 0;
         FreeUrlList(b);
-        y.Item* numPtr = (y.Item*) (*((int*) ((byte*) list + 4)));
+        UrlList.Item* numPtr = (UrlList.Item*) (*((int*) ((byte*) list + 4)));
         if (numPtr != null)
         {
             do
             {
                 tb(b, (NPT_HttpUrl*) ((byte*) numPtr + 8));
-                numPtr = (y.Item*) (*((int*) numPtr));
+                numPtr = (UrlList.Item*) (*((int*) numPtr));
             }
             while (numPtr != null);
         }
         return b;
     }
 
-    internal static unsafe void ReleaseYList(y* b)
+    internal static unsafe void ReleaseYList(UrlList* b)
     {
         FreeUrlList(b);
     }
@@ -586,16 +586,16 @@ internal partial class Module1
     /// its next link at 0 and its payload at 8. The next link is read before a node is deleted.
     /// Afterwards the list is reset to empty so it can be reused, and an empty list is only reset.
     /// </summary>
-    internal static unsafe int FreeItemList(ae* b)
+    internal static unsafe int FreeItemList(StringList* b)
     {
-        ae.Item* numPtr = (ae.Item*) (*((int*) ((byte*) b + 4)));
+        StringList.Item* numPtr = (StringList.Item*) (*((int*) ((byte*) b + 4)));
         if (numPtr != null)
         {
             uint num;
-            ae.Item* numPtr2;
+            StringList.Item* numPtr2;
             do
             {
-                numPtr2 = (ae.Item*) (*((int*) numPtr));
+                numPtr2 = (StringList.Item*) (*((int*) numPtr));
                 num = (uint) (*((int*) ((byte*) numPtr + 8)));
                 if (num != 0)
                 {
@@ -616,9 +616,9 @@ internal partial class Module1
     /// Hands out a pointer into the node rather than a copy, valid only until that node is freed.
     /// Out of range sets *data to null and returns -20005.
     /// </summary>
-    internal static unsafe int GetStringAt(ae* b, uint index, NPT_String** data)
+    internal static unsafe int GetStringAt(StringList* b, uint index, NPT_String** data)
     {
-        ae.Item* numPtr = (ae.Item*) (*((int*) ((byte*) b + 4)));
+        StringList.Item* numPtr = (StringList.Item*) (*((int*) ((byte*) b + 4)));
         if (index < ((uint) (*((int*) b))))
         {
             if (index != 0)
@@ -626,7 +626,7 @@ internal partial class Module1
                 do
                 {
                     index--;
-                    numPtr = (ae.Item*) (*((int*) numPtr));
+                    numPtr = (StringList.Item*) (*((int*) numPtr));
                 }
                 while (index != 0);
             }
@@ -661,15 +661,15 @@ internal partial class Module1
     /// Each URL payload is released through pm before its node is deleted. The next link is read
     /// first because the node is gone after delete.
     /// </summary>
-    internal static unsafe int FreeUrlList(y* b)
+    internal static unsafe int FreeUrlList(UrlList* b)
     {
-        y.Item* numPtr = (y.Item*) (*((int*) ((byte*) b + 4)));
+        UrlList.Item* numPtr = (UrlList.Item*) (*((int*) ((byte*) b + 4)));
         if (numPtr != null)
         {
-            y.Item* numPtr2;
+            UrlList.Item* numPtr2;
             do
             {
-                numPtr2 = (y.Item*) (*((int*) numPtr));
+                numPtr2 = (UrlList.Item*) (*((int*) numPtr));
                 NPT_HttpUrl* url = (NPT_HttpUrl*) ((byte*) numPtr + 8);
                 pm((NPT_Url*) url);
                 delete((void*) numPtr);
@@ -686,16 +686,16 @@ internal partial class Module1
     /// <summary>
     /// b is emptied first. Then each URL of other is passed to tb in list order.
     /// </summary>
-    internal static unsafe void AssignUrlList(y* b, y* other)
+    internal static unsafe void AssignUrlList(UrlList* b, UrlList* other)
     {
         FreeUrlList(b);
-        y.Item* numPtr = (y.Item*) (*((int*) ((byte*) other + 4)));
+        UrlList.Item* numPtr = (UrlList.Item*) (*((int*) ((byte*) other + 4)));
         if (numPtr != null)
         {
             do
             {
                 tb(b, (NPT_HttpUrl*) ((byte*) numPtr + 8));
-                numPtr = (y.Item*) (*((int*) numPtr));
+                numPtr = (UrlList.Item*) (*((int*) numPtr));
             }
             while (numPtr != null);
         }
@@ -705,7 +705,7 @@ internal partial class Module1
     /// Frees the item's string buffer, then deletes the item itself only when bit 0 of c is set.
     /// The item pointer is returned either way.
     /// </summary>
-    internal static unsafe void* DestroyItemWithString(ae.Item* b, uint c)
+    internal static unsafe void* DestroyItemWithString(StringList.Item* b, uint c)
     {
         uint num = (uint) (*((int*) ((byte*) b + 8)));
         if (num != 0)
@@ -722,7 +722,7 @@ internal partial class Module1
     /// <summary>
     /// The URL is released through pm. The item memory is deleted only when bit 0 of c is set.
     /// </summary>
-    internal static unsafe void* DestroyUrlItem(y.Item* b, uint c)
+    internal static unsafe void* DestroyUrlItem(UrlList.Item* b, uint c)
     {
         NPT_HttpUrl* url = (NPT_HttpUrl*) ((byte*) b + 8);
         pm((NPT_Url*) url);
@@ -733,7 +733,7 @@ internal partial class Module1
         return (void*) b;
     }
 
-    internal static unsafe void FreeItemString(ae.Item* b)
+    internal static unsafe void FreeItemString(StringList.Item* b)
     {
         uint num = (uint) (*((int*) ((byte*) b + 8)));
         if (num != 0)
@@ -742,7 +742,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void FreeUrlItem(y.Item* b)
+    internal static unsafe void FreeUrlItem(UrlList.Item* b)
     {
         NPT_HttpUrl* b2 = (NPT_HttpUrl*) ((byte*) b + 8);
         pm((NPT_Url*) b2);
@@ -936,30 +936,30 @@ internal partial class Module1
         return (0 != num);
     }
 
-    internal static unsafe NPT_InputStream* GetInputStreamPointer(v* b)
+    internal static unsafe NPT_InputStream* GetInputStreamPointer(InputStreamReference* b)
     {
         return (NPT_InputStream*) (*((int*) b));
     }
 
-    internal static unsafe cj* ConstructClientSocketReference(cj* b)
+    internal static unsafe ClientSocketReference* ConstructClientSocketReference(ClientSocketReference* b)
     {
         *(int*) b = 0;
         *(int*) ((byte*) b + 4) = 0;
         return b;
     }
 
-    internal static unsafe JALNETIX_USBClientSocket* GetClientSocket(cj* b)
+    internal static unsafe JALNETIX_USBClientSocket* GetClientSocket(ClientSocketReference* b)
     {
         return (JALNETIX_USBClientSocket*) (*((int*) b));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsClientSocketNull(cj* b)
+    internal static unsafe bool IsClientSocketNull(ClientSocketReference* b)
     {
         return (0 == (*((int*) b)));
     }
 
-    internal static unsafe ck* ConstructAppInfoArray(ck* b)
+    internal static unsafe AppInfoArray* ConstructAppInfoArray(AppInfoArray* b)
     {
         *(int*) b = 0;
         *(int*) ((byte*) b + 4) = 0;
@@ -967,7 +967,7 @@ internal partial class Module1
         return b;
     }
 
-    internal static unsafe uint GetAppInfoCount(ck* b)
+    internal static unsafe uint GetAppInfoCount(AppInfoArray* b)
     {
         return (uint) (*((int*) ((byte*) b + 4)));
     }
@@ -976,12 +976,12 @@ internal partial class Module1
     /// There is no bounds check, so pos must be below the count at offset 4. Elements are 68 bytes,
     /// so pos 2 lies 136 bytes past the buffer pointer at offset 8.
     /// </summary>
-    internal static unsafe JALNETIX_USBController.DeviceAppInfo* GetAppInfoAt(ck* b, uint pos)
+    internal static unsafe JALNETIX_USBController.DeviceAppInfo* GetAppInfoAt(AppInfoArray* b, uint pos)
     {
         return (JALNETIX_USBController.DeviceAppInfo*) ((int) (68 * pos) + (*((int*) ((byte*) b + 8))));
     }
 
-    internal static unsafe cl* ConstructDeviceMap(cl* b)
+    internal static unsafe DeviceMap* ConstructDeviceMap(DeviceMap* b)
     {
         *(int*) b = 0;
         *(int*) ((byte*) b + 4) = 0;
@@ -990,7 +990,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool HasKey(cl* b, NPT_String* key)
+    internal static unsafe bool HasKey(DeviceMap* b, NPT_String* key)
     {
         int num;
         if (null == vh(b, key))
@@ -1004,7 +1004,7 @@ internal partial class Module1
         return (0 != num);
     }
 
-    internal static unsafe ListHandle* GetDeviceEntries(cl* b)
+    internal static unsafe ListHandle* GetDeviceEntries(DeviceMap* b)
     {
         return (ListHandle*) b;
     }
@@ -1015,9 +1015,9 @@ internal partial class Module1
         return c;
     }
 
-    internal static unsafe cl.Entry** GetIteratorEntry(ListHandle.Iterator* b)
+    internal static unsafe DeviceMap.Entry** GetIteratorEntry(ListHandle.Iterator* b)
     {
-        return (cl.Entry**) ((*((int*) b)) + 8);
+        return (DeviceMap.Entry**) ((*((int*) b)) + 8);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1035,7 +1035,7 @@ internal partial class Module1
         return (0 != num);
     }
 
-    internal static unsafe JALNETIX_USBController.DeviceInfo* GetEntryValue(cl.Entry* b)
+    internal static unsafe JALNETIX_USBController.DeviceInfo* GetEntryValue(DeviceMap.Entry* b)
     {
         return (JALNETIX_USBController.DeviceInfo*) ((byte*) b + 4);
     }
@@ -1051,15 +1051,15 @@ internal partial class Module1
     /// count is stored only after every element has been copied.
     /// </summary>
     [SpecialName]
-    internal static unsafe ck* ConstructAppInfoArray(ck* b, ck* copy)
+    internal static unsafe AppInfoArray* ConstructAppInfoArray(AppInfoArray* b, AppInfoArray* copy)
     {
         *(int*) b = 0;
         uint num;
         JALNETIX_USBController.DeviceAppInfo* numPtr;
-        ck* numPtr2;
-        ck* numPtr3 = (ck*) ((byte*) b + 4);
+        AppInfoArray* numPtr2;
+        AppInfoArray* numPtr3 = (AppInfoArray*) ((byte*) b + 4);
         *((int*) numPtr3) = 0;
-        numPtr2 = (ck*) ((byte*) b + 8);
+        numPtr2 = (AppInfoArray*) ((byte*) b + 8);
         *((int*) numPtr2) = 0;
         uint count = (uint) (*((int*) ((byte*) copy + 4)));
         vp(b, count);
@@ -1096,7 +1096,7 @@ internal partial class Module1
         return b;
     }
 
-    internal static unsafe void DestroyAppInfoArray(ck* b)
+    internal static unsafe void DestroyAppInfoArray(AppInfoArray* b)
     {
         vq(b);
         delete((void*) (*((int*) ((byte*) b + 8))));
@@ -1106,7 +1106,7 @@ internal partial class Module1
     /// Appends a copy of item. If vp returns non-zero, that code is returned before anything is
     /// written.
     /// </summary>
-    internal static unsafe int AddAppInfo(ck* b, JALNETIX_USBController.DeviceAppInfo* item)
+    internal static unsafe int AddAppInfo(AppInfoArray* b, JALNETIX_USBController.DeviceAppInfo* item)
     {
         void* ptr;
         uint num3;
@@ -1180,9 +1180,9 @@ internal partial class Module1
     /// to null and returns -20005. Otherwise *value points into the entry and is valid until the
     /// entry is destroyed.
     /// </summary>
-    internal static unsafe int GetDeviceInfo(cl* b, NPT_String* key, JALNETIX_USBController.DeviceInfo** value)
+    internal static unsafe int GetDeviceInfo(DeviceMap* b, NPT_String* key, JALNETIX_USBController.DeviceInfo** value)
     {
-        cl.Entry* numPtr = vh(b, key);
+        DeviceMap.Entry* numPtr = vh(b, key);
         if (numPtr == null)
         {
             *((int*) value) = 0;
@@ -1196,7 +1196,7 @@ internal partial class Module1
     /// Deleting-destructor pattern. vj always runs, but the entry memory is freed only when bit 0
     /// of c is set.
     /// </summary>
-    internal static unsafe void* DestroyEntry(cl.Entry* b, uint c)
+    internal static unsafe void* DestroyEntry(DeviceMap.Entry* b, uint c)
     {
         vj(b);
         if ((c & 1) != 0)
@@ -1213,7 +1213,7 @@ internal partial class Module1
         return b;
     }
 
-    internal static unsafe NPT_String* GetEntryKey(cl.Entry* b)
+    internal static unsafe NPT_String* GetEntryKey(DeviceMap.Entry* b)
     {
         return (NPT_String*) b;
     }
@@ -1222,19 +1222,19 @@ internal partial class Module1
     /// DeviceInfo layout: an int at 0, a string at 4 and the app-info array at 8. The string goes
     /// through CopyString and the array through AssignAppInfoArray, field by field.
     /// </summary>
-    internal static unsafe void SetEntryValue(cl.Entry* b, JALNETIX_USBController.DeviceInfo* value)
+    internal static unsafe void SetEntryValue(DeviceMap.Entry* b, JALNETIX_USBController.DeviceInfo* value)
     {
         JALNETIX_USBController.DeviceInfo* numPtr = (JALNETIX_USBController.DeviceInfo*) ((byte*) b + 4);
         *((int*) numPtr) = *((int*) value);
         CopyString((NPT_String*) ((byte*) numPtr + 4), (NPT_String*) ((byte*) value + 4));
-        AssignAppInfoArray((ck*) ((byte*) numPtr + 8), (ck*) ((byte*) value + 8));
+        AssignAppInfoArray((AppInfoArray*) ((byte*) numPtr + 8), (AppInfoArray*) ((byte*) value + 8));
     }
 
     internal static unsafe JALNETIX_USBController.DeviceInfo* AssignDeviceInfo(JALNETIX_USBController.DeviceInfo* b, JALNETIX_USBController.DeviceInfo* c)
     {
         *((int*) b) = *((int*) c);
         CopyString((NPT_String*) ((byte*) b + 4), (NPT_String*) ((byte*) c + 4));
-        AssignAppInfoArray((ck*) ((byte*) b + 8), (ck*) ((byte*) c + 8));
+        AssignAppInfoArray((AppInfoArray*) ((byte*) b + 8), (AppInfoArray*) ((byte*) c + 8));
         return b;
     }
 
@@ -1242,7 +1242,7 @@ internal partial class Module1
     /// Assigning an array to itself returns at once, because the steps below change b before copy
     /// is read.
     /// </summary>
-    internal static unsafe ck* AssignAppInfoArray(ck* b, ck* copy)
+    internal static unsafe AppInfoArray* AssignAppInfoArray(AppInfoArray* b, AppInfoArray* copy)
     {
         if (b == copy)
         {
@@ -1252,14 +1252,14 @@ internal partial class Module1
         uint num;
         JALNETIX_USBController.DeviceAppInfo* numPtr;
         int num2;
-        ck* numPtr2;
+        AppInfoArray* numPtr2;
         uint count = (uint) (*((int*) ((byte*) copy + 4)));
         vp(b, count);
         *((int*) ((byte*) b + 4)) = *((int*) ((byte*) copy + 4));
         num = 0;
         if (0 < (uint) (*((int*) ((byte*) copy + 4))))
         {
-            numPtr2 = (ck*) ((byte*) b + 8);
+            numPtr2 = (AppInfoArray*) ((byte*) b + 8);
             do
             {
                 num2 = (int) num * 0x44;
@@ -1358,7 +1358,7 @@ internal partial class Module1
         {
             do
             {
-                vr(b, (cl.Entry**) ((byte*) numPtr + 8));
+                vr(b, (DeviceMap.Entry**) ((byte*) numPtr + 8));
                 numPtr = (ListHandle.Item*) (*((int*) numPtr));
             }
             while (numPtr != null);
@@ -1370,7 +1370,7 @@ internal partial class Module1
     /// exist, and only then are the nodes freed and the map reset to empty. Null entry pointers are
     /// skipped.
     /// </summary>
-    internal static unsafe int ClearDeviceMap(cl* b)
+    internal static unsafe int ClearDeviceMap(DeviceMap* b)
     {
         ListHandle.Item* numPtr3;
         ListHandle.Item* numPtr = (ListHandle.Item*) (*((int*) ((byte*) b + 4)));
@@ -1378,7 +1378,7 @@ internal partial class Module1
         {
             do
             {
-                cl.Entry* numPtr2 = (cl.Entry*) (*((int*) ((byte*) numPtr + 8)));
+                DeviceMap.Entry* numPtr2 = (DeviceMap.Entry*) (*((int*) ((byte*) numPtr + 8)));
                 if (numPtr2 != null)
                 {
                     vj(numPtr2);
@@ -1409,7 +1409,7 @@ internal partial class Module1
     /// <summary>
     /// The item stores the entry pointer itself, not a copy of the entry.
     /// </summary>
-    internal static unsafe ListHandle.Item* ConstructEntryItem(ListHandle.Item* b, cl.Entry** data)
+    internal static unsafe ListHandle.Item* ConstructEntryItem(ListHandle.Item* b, DeviceMap.Entry** data)
     {
         *(int*) b = 0;
         *(int*) ((byte*) b + 4) = 0;
@@ -1422,7 +1422,7 @@ internal partial class Module1
     /// count. Capacity 4 with count 5 gives 8, and capacity 4 with count 20 gives 20. Each element
     /// is 0x44 (68) bytes.
     /// </summary>
-    internal static unsafe JALNETIX_USBController.DeviceAppInfo* AllocateAppInfos(ck* b, uint count, uint* allocated)
+    internal static unsafe JALNETIX_USBController.DeviceAppInfo* AllocateAppInfos(AppInfoArray* b, uint count, uint* allocated)
     {
         uint num = (uint) (*((int*) b));
         if (num != 0)
@@ -1444,14 +1444,14 @@ internal partial class Module1
     /// Destroys every entry but leaves the nodes and the list fields as they are. The list still
     /// points at the deleted entries until it is cleared.
     /// </summary>
-    internal static unsafe int DeleteAllEntries(ListHandle* b, cn* function)
+    internal static unsafe int DeleteAllEntries(ListHandle* b, EntryDeleter* function)
     {
         ListHandle.Item* numPtr = (ListHandle.Item*) (*((int*) ((byte*) b + 4)));
         if (numPtr != null)
         {
             do
             {
-                cl.Entry* numPtr2 = (cl.Entry*) (*((int*) ((byte*) numPtr + 8)));
+                DeviceMap.Entry* numPtr2 = (DeviceMap.Entry*) (*((int*) ((byte*) numPtr + 8)));
                 if (numPtr2 != null)
                 {
                     vj(numPtr2);
@@ -1464,7 +1464,7 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe void DeleteEntry(cn* b, cl.Entry* @object)
+    internal static unsafe void DeleteEntry(EntryDeleter* b, DeviceMap.Entry* @object)
     {
         if (@object != null)
         {
@@ -1530,7 +1530,7 @@ internal partial class Module1
     /// integer. It is stored in a 4-byte slot, like every pointer in this class, so this layout
     /// assumes a 32-bit process.
     /// </summary>
-    internal static unsafe ct* AllocDeviceHandle(ct* b, PeldaTor.JALNETIXDevice t)
+    internal static unsafe DeviceRoot* AllocDeviceHandle(DeviceRoot* b, PeldaTor.JALNETIXDevice t)
     {
         IntPtr ptr = (IntPtr) GCHandle.Alloc(t);
         *((int*) b) = (int) ptr.ToPointer();
@@ -1544,14 +1544,14 @@ internal partial class Module1
     /// </summary>
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe void FreeDeviceHandle(ct* b)
+    internal static unsafe void FreeDeviceHandle(DeviceRoot* b)
     {
         IntPtr ptr = new IntPtr(*((int*) b));
         ((GCHandle) ptr).Free();
         *((int*) b) = 0;
     }
 
-    internal static unsafe y* ConstructUrlList(y* b)
+    internal static unsafe UrlList* ConstructUrlList(UrlList* b)
     {
         *(int*) b = 0;
         *(int*) ((byte*) b + 4) = 0;
@@ -1598,7 +1598,7 @@ internal partial class Module1
     /// Keeps the managed controller reachable from native code until FreeControllerHandle runs. The
     /// handle is stored in a 4-byte slot.
     /// </summary>
-    internal static unsafe cw* AllocControllerHandle(cw* b, IDMUSBControllerWrapper.IDMUSBController t)
+    internal static unsafe ControllerRoot* AllocControllerHandle(ControllerRoot* b, IDMUSBControllerWrapper.IDMUSBController t)
     {
         IntPtr ptr = (IntPtr) GCHandle.Alloc(t);
         *((int*) b) = (int) ptr.ToPointer();
@@ -1611,7 +1611,7 @@ internal partial class Module1
     /// </summary>
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal static unsafe void FreeControllerHandle(cw* b)
+    internal static unsafe void FreeControllerHandle(ControllerRoot* b)
     {
         IntPtr ptr = new IntPtr(*((int*) b));
         ((GCHandle) ptr).Free();

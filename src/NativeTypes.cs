@@ -59,13 +59,13 @@ internal struct JALNETIX_USBController
 /// An array of DeviceAppInfo: capacity at 0, count at 4, items at 8.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 12)]
-internal struct ck { }
+internal struct AppInfoArray { }
 
 /// <summary>
 /// A map from NPT_String to DeviceInfo, laid out as a ListHandle of entry pointers.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 12)]
-internal struct cl
+internal struct DeviceMap
 {
     /// <summary>
     /// The key at 0 and the DeviceInfo at 4.
@@ -75,19 +75,19 @@ internal struct cl
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 1)]
-internal struct cn { }
+internal struct EntryDeleter { }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct cj { }
+internal struct ClientSocketReference { }
 
 /// <summary>
-/// gcroots: ct holds a JALNETIXDevice, cw an IDMUSBController.
+/// gcroots: DeviceRoot holds a JALNETIXDevice, ControllerRoot an IDMUSBController.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct ct { }
+internal struct DeviceRoot { }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct cw { }
+internal struct ControllerRoot { }
 
 /// <summary>
 /// The event at 0 (1 added, 2 removed), the handle at 4, the product id at 8 and the udid at 12.

@@ -108,9 +108,9 @@ internal partial class Module1
     /// <summary>
     /// Appends a copy of url to the list.
     /// </summary>
-    internal static unsafe int tb(y* b, NPT_HttpUrl* url)
+    internal static unsafe int tb(UrlList* b, NPT_HttpUrl* url)
     {
-        y.Item* item = (y.Item*) @new(48);
+        UrlList.Item* item = (UrlList.Item*) @new(48);
         ClearBlock(item, 48);
         AssignHttpUrl((NPT_HttpUrl*) ((byte*) item + 8), url);
         AppendListItem(b, item);
@@ -316,7 +316,7 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe int GetEntityInputStream(NPT_HttpEntity* b, v* stream)
+    internal static unsafe int GetEntityInputStream(NPT_HttpEntity* b, InputStreamReference* stream)
     {
         *((int*) stream) = *((int*) b);
         *((int*) ((byte*) stream + 4)) = 0;

@@ -1,6 +1,5 @@
 // Stand-in for the Neptune runtime's types that the native core links against: plain layouts at
-// the sizes its members read (see ../shared/DESIGN.md, Layouts). What no line of src/ reads is
-// this stand-in's own.
+// the sizes its members read. What no line of src/ reads is this stand-in's own.
 using System.Runtime.InteropServices;
 
 [StructLayout(LayoutKind.Sequential, Size = 40)]
@@ -108,10 +107,10 @@ internal struct NPT_DynamicLibrary { }
 
 /// <summary>
 /// Lists: count at 0, head item at 4, tail item at 8. An item has its next link at 0, its previous
-/// link at 4 and its payload at 8; an iterator is the item. y holds NPT_HttpUrl payloads.
+/// link at 4 and its payload at 8; an iterator is the item. UrlList holds NPT_HttpUrl payloads.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 12)]
-internal struct y
+internal struct UrlList
 {
     [StructLayout(LayoutKind.Sequential, Size = 48)]
     internal struct Item { }
@@ -124,7 +123,7 @@ internal struct y
 /// A list of NPT_String payloads.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 12)]
-internal struct ae
+internal struct StringList
 {
     [StructLayout(LayoutKind.Sequential, Size = 12)]
     internal struct Item { }
@@ -138,23 +137,22 @@ internal struct af
 }
 
 /// <summary>
-/// References: the object at 0 and the counter at 4. v holds an input stream, w an output stream,
-/// ac a buffered input stream, ag a socket and ah a memory stream.
+/// References: the object at 0 and the counter at 4, each named by what it holds.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct v { }
+internal struct InputStreamReference { }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct w { }
+internal struct OutputStreamReference { }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ac { }
+internal struct BufferedStreamReference { }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ag { }
+internal struct SocketReference { }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct ah { }
+internal struct MemoryStreamReference { }
 
 namespace std
 {

@@ -27,14 +27,14 @@ public unsafe class RuleTests
     [Fact]
     public void DeviceMapAddsFindsAndErasesEntries()
     {
-        cl* map = Module1.ConstructDeviceMap((cl*) Module1.@new(12));
+        DeviceMap* map = Module1.ConstructDeviceMap((DeviceMap*) Module1.@new(12));
         NPT_String* key = NewString("udid-1");
         NPT_String* unknown = NewString("udid-2");
         JALNETIX_USBController.DeviceInfo info;
         *(int*) &info = 7;
         Module1.AssignString(Module1.ConstructString((NPT_String*) ((byte*) &info + 4)), "udid-1");
-        Module1.ConstructAppInfoArray((ck*) ((byte*) &info + 8));
-        cl.Entry* entry = (cl.Entry*) Module1.@new(24);
+        Module1.ConstructAppInfoArray((AppInfoArray*) ((byte*) &info + 8));
+        DeviceMap.Entry* entry = (DeviceMap.Entry*) Module1.@new(24);
         Module1.ClearBlock(entry, 24);
         Module1.CopyString(Module1.GetEntryKey(entry), key);
         Module1.SetEntryValue(entry, &info);
@@ -58,7 +58,7 @@ public unsafe class RuleTests
     [Fact]
     public void AppArrayKeepsEveryCopyWhenItGrows()
     {
-        ck* apps = Module1.ConstructAppInfoArray((ck*) Module1.@new(12));
+        AppInfoArray* apps = Module1.ConstructAppInfoArray((AppInfoArray*) Module1.@new(12));
         JALNETIX_USBController.DeviceAppInfo app;
         NPT_String* url = Module1.ConstructString((NPT_String*) ((byte*) &app + 4));
         for (int port = 4752; port < 4757; port++)

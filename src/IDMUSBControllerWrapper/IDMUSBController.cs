@@ -24,10 +24,10 @@ namespace IDMUSBControllerWrapper
         {
             this.controllerDelegate = controllerDelegate;
             JALNETIX_USBController* controller = (JALNETIX_USBController*) Module1.@new(16);
-            Module1.ConstructDeviceMap((cl*) controller);
+            Module1.ConstructDeviceMap((DeviceMap*) controller);
             ManagedDeviceDelegateWrapper* wrapper = (ManagedDeviceDelegateWrapper*) Module1.@new(8);
             *((int*) wrapper) = 0;
-            Module1.AllocControllerHandle((cw*) ((byte*) wrapper + 4), this);
+            Module1.AllocControllerHandle((ControllerRoot*) ((byte*) wrapper + 4), this);
             Module1.SetControllerDelegate(controller, (JALNETIX_USBControllerDelegate*) wrapper);
             this.m_controller = controller;
             Module1.usbmuxd_subscribe(Module1.usbMuxEventCallback, controller);
@@ -45,9 +45,9 @@ namespace IDMUSBControllerWrapper
                 return;
             }
             Module1.tv(controller);
-            Module1.ClearDeviceMap((cl*) controller);
+            Module1.ClearDeviceMap((DeviceMap*) controller);
             ManagedDeviceDelegateWrapper* wrapper = (ManagedDeviceDelegateWrapper*) Module1.GetControllerDelegate(controller);
-            Module1.FreeControllerHandle((cw*) ((byte*) wrapper + 4));
+            Module1.FreeControllerHandle((ControllerRoot*) ((byte*) wrapper + 4));
             Module1.delete(wrapper);
             Module1.delete(controller);
             this.m_controller = null;

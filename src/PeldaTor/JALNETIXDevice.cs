@@ -36,7 +36,7 @@ namespace PeldaTor
             *((int*) ((byte*) device + 0x6c)) = (int) queue.ToPointer();
             ManagedDeviceDelegateWrapper* wrapper = (ManagedDeviceDelegateWrapper*) Module1.@new(8);
             *((int*) wrapper) = 0;
-            Module1.AllocDeviceHandle((ct*) ((byte*) wrapper + 4), this);
+            Module1.AllocDeviceHandle((DeviceRoot*) ((byte*) wrapper + 4), this);
             Module1.SetDeviceDelegate(device, (JALNETIX_DeviceDelegate*) wrapper);
             this.m_device = device;
             *((int*) device) = Module1.StartThread(Module1.ReadDeviceImages, device);
@@ -67,7 +67,7 @@ namespace PeldaTor
             Module1.DestroyHttpClient((NPT_HttpClient*) ((byte*) device + 0x4c));
             Module1.FreeStringBuffer((NPT_String*) ((byte*) device + 4));
             ManagedDeviceDelegateWrapper* wrapper = (ManagedDeviceDelegateWrapper*) Module1.GetDeviceDelegate(device);
-            Module1.FreeDeviceHandle((ct*) ((byte*) wrapper + 4));
+            Module1.FreeDeviceHandle((DeviceRoot*) ((byte*) wrapper + 4));
             Module1.delete(wrapper);
             Module1.delete(device);
             this.m_device = null;
