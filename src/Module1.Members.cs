@@ -98,7 +98,7 @@ internal partial class Module1
     /// <summary>
     /// The map entry whose key equals key, else null.
     /// </summary>
-    internal static unsafe DeviceMap.Entry* vh(DeviceMap* b, NPT_String* key)
+    internal static unsafe DeviceMap.Entry* FindEntry(DeviceMap* b, NPT_String* key)
     {
         ListHandle.Iterator position;
         for (GetEntryListFirst(GetDeviceEntries(b), &position); IsEntryIteratorValid(&position); *((int*) &position) = *((int*) (*((int*) &position))))
@@ -115,7 +115,7 @@ internal partial class Module1
     /// <summary>
     /// Entry destructor: the key, then the DeviceInfo's name and apps.
     /// </summary>
-    internal static unsafe void vj(DeviceMap.Entry* b)
+    internal static unsafe void FreeEntry(DeviceMap.Entry* b)
     {
         FreeStringBuffer(GetEntryKey(b));
         FreeStringBuffer((NPT_String*) ((byte*) b + 8));
@@ -123,10 +123,10 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Reserves room for count items: the items move to a larger allocation, copied with to, and
+    /// Reserves room for count items: the items move to a larger allocation, copied with CopyAppInfo, and
     /// the old ones are destroyed and deleted.
     /// </summary>
-    internal static unsafe int vp(AppInfoArray* b, uint count)
+    internal static unsafe int ReserveAppInfos(AppInfoArray* b, uint count)
     {
         if (count <= (uint) (*((int*) b)))
         {
@@ -136,7 +136,7 @@ internal partial class Module1
         JALNETIX_USBController.DeviceAppInfo* items = AllocateAppInfos(b, count, &allocated);
         for (uint i = 0; i < GetAppInfoCount(b); i++)
         {
-            to((JALNETIX_USBController.DeviceAppInfo*) ((byte*) items + 68 * i), GetAppInfoAt(b, i));
+            CopyAppInfo((JALNETIX_USBController.DeviceAppInfo*) ((byte*) items + 68 * i), GetAppInfoAt(b, i));
             FreeStringBuffer((NPT_String*) ((byte*) GetAppInfoAt(b, i) + 4));
         }
         delete((void*) (*((int*) ((byte*) b + 8))));
@@ -148,7 +148,7 @@ internal partial class Module1
     /// <summary>
     /// Destroys each item and sets the count to 0; the allocation stays.
     /// </summary>
-    internal static unsafe void vq(AppInfoArray* b)
+    internal static unsafe void ClearAppInfos(AppInfoArray* b)
     {
         for (uint i = 0; i < GetAppInfoCount(b); i++)
         {
@@ -160,7 +160,7 @@ internal partial class Module1
     /// <summary>
     /// Appends an item that holds the entry pointer.
     /// </summary>
-    internal static unsafe int vr(ListHandle* b, DeviceMap.Entry** data)
+    internal static unsafe int AddEntryItem(ListHandle* b, DeviceMap.Entry** data)
     {
         AppendListItem(b, ConstructEntryItem((ListHandle.Item*) @new(12), data));
         return 0;
@@ -169,7 +169,7 @@ internal partial class Module1
     /// <summary>
     /// Unlinks item from the list without deleting it.
     /// </summary>
-    internal static unsafe void vy(ListHandle* b, uint item)
+    internal static unsafe void UnlinkEntryItem(ListHandle* b, uint item)
     {
         int next = *((int*) item);
         int previous = *((int*) (item + 4));
@@ -195,7 +195,7 @@ internal partial class Module1
     /// <summary>
     /// DeviceAppInfo copy constructor: the port and the url.
     /// </summary>
-    internal static unsafe JALNETIX_USBController.DeviceAppInfo* to(JALNETIX_USBController.DeviceAppInfo* b, JALNETIX_USBController.DeviceAppInfo* c)
+    internal static unsafe JALNETIX_USBController.DeviceAppInfo* CopyAppInfo(JALNETIX_USBController.DeviceAppInfo* b, JALNETIX_USBController.DeviceAppInfo* c)
     {
         *((int*) b) = *((int*) c);
         NPT_String* url = ConstructString((NPT_String*) ((byte*) b + 4));
@@ -203,7 +203,7 @@ internal partial class Module1
         return b;
     }
 
-    internal static unsafe int qg(JALNETIX_EventQueue* b, JALNETIX_Event* @event, int timeout)
+    internal static unsafe int PushEvent(JALNETIX_EventQueue* b, JALNETIX_Event* @event, int timeout)
     {
         ((BlockingCollection<IntPtr>) ((GCHandle) new IntPtr(*((int*) b))).Target).Add(new IntPtr(@event));
         return 0;
@@ -214,7 +214,7 @@ internal partial class Module1
     /// http://udid:port/, and the device goes into the map when it has any. A device removed: each
     /// of its apps is reported, then its entry leaves the map. An unknown device is left alone.
     /// </summary>
-    internal static unsafe void uf(JALNETIX_USBController* b, void* @event)
+    internal static unsafe void HandleUsbMuxEvent(JALNETIX_USBController* b, void* @event)
     {
         IDMUSBControllerWrapper.ManagedDeviceDelegateWrapper* wrapper = (IDMUSBControllerWrapper.ManagedDeviceDelegateWrapper*) GetControllerDelegate(b);
         int handle = *((int*) ((byte*) @event + 4));
@@ -228,7 +228,7 @@ internal partial class Module1
         {
             JALNETIX_USBController.DeviceAppInfo app;
             NPT_String* url = ConstructString((NPT_String*) ((byte*) &app + 4));
-            for (int port = 4752; IsWinLoaderExitCode(port); port++)
+            for (int port = 4752; IsDeviceAppPort(port); port++)
             {
                 int sfd = usbmuxd_connect((uint) handle, (ushort) port);
                 if (sfd >= 0)
@@ -243,13 +243,13 @@ internal partial class Module1
             FreeStringBuffer(url);
             if (GetAppInfoCount(apps) != 0)
             {
-                DeviceMap.Entry* entry = vh((DeviceMap*) b, name);
+                DeviceMap.Entry* entry = FindEntry((DeviceMap*) b, name);
                 if (entry == null)
                 {
                     entry = (DeviceMap.Entry*) @new(24);
                     ClearBlock(entry, 24);
                     CopyString(GetEntryKey(entry), name);
-                    vr(GetDeviceEntries((DeviceMap*) b), &entry);
+                    AddEntryItem(GetDeviceEntries((DeviceMap*) b), &entry);
                 }
                 SetEntryValue(entry, &info);
             }
@@ -279,7 +279,7 @@ internal partial class Module1
         DestroyAppInfoArray(apps);
     }
 
-    internal static unsafe int tv(JALNETIX_USBController* b)
+    internal static unsafe int UnsubscribeUsbMux(JALNETIX_USBController* b)
     {
         return usbmuxd_unsubscribe();
     }

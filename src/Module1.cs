@@ -299,7 +299,7 @@ internal partial class Module1
 
     internal static unsafe void DestroyHttpUrl(NPT_HttpUrl* b)
     {
-        pm((NPT_Url*) b);
+        DestroyUrl((NPT_Url*) b);
     }
 
     internal static unsafe NPT_String* GetEntityContentType(NPT_HttpEntity* b)
@@ -351,7 +351,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe int QueueDeviceEvent(JALNETIX_Device* b, JALNETIX_Event* @event)
     {
-        return qg((JALNETIX_EventQueue*) ((byte*) b + 0x6c), @event, 0);
+        return PushEvent((JALNETIX_EventQueue*) ((byte*) b + 0x6c), @event, 0);
     }
 
     /// <summary>
@@ -554,7 +554,7 @@ internal partial class Module1
 
     /// <summary>
     /// Copy constructor. b is zeroed first so FreeUrlList sees an empty list. Then each URL of
-    /// list, at offset 8 of its node, is passed to tb in list order.
+    /// list, at offset 8 of its node, is passed to AddUrl in list order.
     /// </summary>
     [SpecialName]
     internal static unsafe UrlList* ConstructUrlList(UrlList* b, UrlList* list)
@@ -568,7 +568,7 @@ internal partial class Module1
         {
             do
             {
-                tb(b, (NPT_HttpUrl*) ((byte*) numPtr + 8));
+                AddUrl(b, (NPT_HttpUrl*) ((byte*) numPtr + 8));
                 numPtr = (UrlList.Item*) (*((int*) numPtr));
             }
             while (numPtr != null);
@@ -576,7 +576,7 @@ internal partial class Module1
         return b;
     }
 
-    internal static unsafe void ReleaseYList(UrlList* b)
+    internal static unsafe void ReleaseUrlList(UrlList* b)
     {
         FreeUrlList(b);
     }
@@ -658,7 +658,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Each URL payload is released through pm before its node is deleted. The next link is read
+    /// Each URL payload goes through DestroyUrl before its node is deleted. The next link is read
     /// first because the node is gone after delete.
     /// </summary>
     internal static unsafe int FreeUrlList(UrlList* b)
@@ -671,7 +671,7 @@ internal partial class Module1
             {
                 numPtr2 = (UrlList.Item*) (*((int*) numPtr));
                 NPT_HttpUrl* url = (NPT_HttpUrl*) ((byte*) numPtr + 8);
-                pm((NPT_Url*) url);
+                DestroyUrl((NPT_Url*) url);
                 delete((void*) numPtr);
                 numPtr = numPtr2;
             }
@@ -684,7 +684,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// b is emptied first. Then each URL of other is passed to tb in list order.
+    /// b is emptied first. Then each URL of other is passed to AddUrl in list order.
     /// </summary>
     internal static unsafe void AssignUrlList(UrlList* b, UrlList* other)
     {
@@ -694,7 +694,7 @@ internal partial class Module1
         {
             do
             {
-                tb(b, (NPT_HttpUrl*) ((byte*) numPtr + 8));
+                AddUrl(b, (NPT_HttpUrl*) ((byte*) numPtr + 8));
                 numPtr = (UrlList.Item*) (*((int*) numPtr));
             }
             while (numPtr != null);
@@ -720,12 +720,12 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// The URL is released through pm. The item memory is deleted only when bit 0 of c is set.
+    /// The URL is released through DestroyUrl. The item is deleted only when bit 0 of c is set.
     /// </summary>
     internal static unsafe void* DestroyUrlItem(UrlList.Item* b, uint c)
     {
         NPT_HttpUrl* url = (NPT_HttpUrl*) ((byte*) b + 8);
-        pm((NPT_Url*) url);
+        DestroyUrl((NPT_Url*) url);
         if ((c & 1) != 0)
         {
             delete((void*) b);
@@ -745,7 +745,7 @@ internal partial class Module1
     internal static unsafe void FreeUrlItem(UrlList.Item* b)
     {
         NPT_HttpUrl* b2 = (NPT_HttpUrl*) ((byte*) b + 8);
-        pm((NPT_Url*) b2);
+        DestroyUrl((NPT_Url*) b2);
     }
 
     /// <summary>
@@ -883,7 +883,7 @@ internal partial class Module1
     {
         if (user_data != null)
         {
-            uf((JALNETIX_USBController*) user_data, (void*) @event);
+            HandleUsbMuxEvent((JALNETIX_USBController*) user_data, (void*) @event);
         }
     }
 
@@ -922,10 +922,10 @@ internal partial class Module1
     /// True for 4752 through 4762 inclusive. The separate 4762 test only extends the range by one.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool IsWinLoaderExitCode(int pid)
+    internal static bool IsDeviceAppPort(int port)
     {
         int num;
-        if (((pid >= 4752) && (pid <= 4761)) || (pid == 4762))
+        if (((port >= 4752) && (port <= 4761)) || (port == 4762))
         {
             num = 1;
         }
@@ -993,7 +993,7 @@ internal partial class Module1
     internal static unsafe bool HasKey(DeviceMap* b, NPT_String* key)
     {
         int num;
-        if (null == vh(b, key))
+        if (null == FindEntry(b, key))
         {
             num = 0;
         }
@@ -1047,7 +1047,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Copy constructor. The fields are zeroed before vp so it starts from an empty array. The
+    /// Copy constructor. The fields are zeroed so that ReserveAppInfos starts from an empty array. The
     /// count is stored only after every element has been copied.
     /// </summary>
     [SpecialName]
@@ -1062,7 +1062,7 @@ internal partial class Module1
         numPtr2 = (AppInfoArray*) ((byte*) b + 8);
         *((int*) numPtr2) = 0;
         uint count = (uint) (*((int*) ((byte*) copy + 4)));
-        vp(b, count);
+        ReserveAppInfos(b, count);
         num = 0;
         if (0 < (uint) (*((int*) ((byte*) copy + 4))))
         {
@@ -1075,7 +1075,7 @@ internal partial class Module1
                 {
                     if (numPtr != null)
                     {
-                        to(numPtr, (JALNETIX_USBController.DeviceAppInfo*) ((*((int*) ((byte*) copy + 8))) + num3));
+                        CopyAppInfo(numPtr, (JALNETIX_USBController.DeviceAppInfo*) ((*((int*) ((byte*) copy + 8))) + num3));
                     }
                     flag = true;
                 }
@@ -1098,19 +1098,19 @@ internal partial class Module1
 
     internal static unsafe void DestroyAppInfoArray(AppInfoArray* b)
     {
-        vq(b);
+        ClearAppInfos(b);
         delete((void*) (*((int*) ((byte*) b + 8))));
     }
 
     /// <summary>
-    /// Appends a copy of item. If vp returns non-zero, that code is returned before anything is
+    /// Appends a copy of item. A non-zero code from ReserveAppInfos is returned before anything is
     /// written.
     /// </summary>
     internal static unsafe int AddAppInfo(AppInfoArray* b, JALNETIX_USBController.DeviceAppInfo* item)
     {
         void* ptr;
         uint num3;
-        int num = vp(b, (uint) ((*((int*) ((byte*) b + 4))) + 1));
+        int num = ReserveAppInfos(b, (uint) ((*((int*) ((byte*) b + 4))) + 1));
         if (num != 0)
         {
             return num;
@@ -1124,7 +1124,7 @@ internal partial class Module1
         {
             if (ptr != null)
             {
-                to((JALNETIX_USBController.DeviceAppInfo*) ptr, item);
+                CopyAppInfo((JALNETIX_USBController.DeviceAppInfo*) ptr, item);
             }
             flag = true;
         }
@@ -1182,7 +1182,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe int GetDeviceInfo(DeviceMap* b, NPT_String* key, JALNETIX_USBController.DeviceInfo** value)
     {
-        DeviceMap.Entry* numPtr = vh(b, key);
+        DeviceMap.Entry* numPtr = FindEntry(b, key);
         if (numPtr == null)
         {
             *((int*) value) = 0;
@@ -1193,12 +1193,12 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Deleting-destructor pattern. vj always runs, but the entry memory is freed only when bit 0
+    /// Deleting-destructor pattern. FreeEntry always runs, but the entry is freed only when bit 0
     /// of c is set.
     /// </summary>
     internal static unsafe void* DestroyEntry(DeviceMap.Entry* b, uint c)
     {
-        vj(b);
+        FreeEntry(b);
         if ((c & 1) != 0)
         {
             delete((void*) b);
@@ -1248,13 +1248,13 @@ internal partial class Module1
         {
             return b;
         }
-        vq(b);
+        ClearAppInfos(b);
         uint num;
         JALNETIX_USBController.DeviceAppInfo* numPtr;
         int num2;
         AppInfoArray* numPtr2;
         uint count = (uint) (*((int*) ((byte*) copy + 4)));
-        vp(b, count);
+        ReserveAppInfos(b, count);
         *((int*) ((byte*) b + 4)) = *((int*) ((byte*) copy + 4));
         num = 0;
         if (0 < (uint) (*((int*) ((byte*) copy + 4))))
@@ -1269,7 +1269,7 @@ internal partial class Module1
                 {
                     if (numPtr != null)
                     {
-                        to(numPtr, (JALNETIX_USBController.DeviceAppInfo*) ((*((int*) ((byte*) copy + 8))) + num2));
+                        CopyAppInfo(numPtr, (JALNETIX_USBController.DeviceAppInfo*) ((*((int*) ((byte*) copy + 8))) + num2));
                     }
                     flag = true;
                 }
@@ -1288,7 +1288,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// A null position returns -20005. Otherwise vy receives the node before it is deleted, so the
+    /// A null position returns -20005. Else UnlinkEntryItem gets the node before it is deleted, so the
     /// node is still intact during that call.
     /// </summary>
     internal static unsafe int EraseEntry(ListHandle* b, ListHandle.Iterator* position)
@@ -1307,7 +1307,7 @@ internal partial class Module1
         {
             return -20005;
         }
-        vy(b, num);
+        UnlinkEntryItem(b, num);
         delete((void*) (*((int*) position)));
         return 0;
     }
@@ -1334,7 +1334,7 @@ internal partial class Module1
 
     /// <summary>
     /// b's nodes are freed without destroying the entries they refer to. Then the entry slot of
-    /// each node in other, at offset 8, is passed to vr in list order.
+    /// each node in other, at offset 8, is passed to AddEntryItem in list order.
     /// </summary>
     internal static unsafe void CopyEntryList(ListHandle* b, ListHandle* other)
     {
@@ -1358,7 +1358,7 @@ internal partial class Module1
         {
             do
             {
-                vr(b, (DeviceMap.Entry**) ((byte*) numPtr + 8));
+                AddEntryItem(b, (DeviceMap.Entry**) ((byte*) numPtr + 8));
                 numPtr = (ListHandle.Item*) (*((int*) numPtr));
             }
             while (numPtr != null);
@@ -1381,7 +1381,7 @@ internal partial class Module1
                 DeviceMap.Entry* numPtr2 = (DeviceMap.Entry*) (*((int*) ((byte*) numPtr + 8)));
                 if (numPtr2 != null)
                 {
-                    vj(numPtr2);
+                    FreeEntry(numPtr2);
                     delete((void*) numPtr2);
                 }
                 numPtr = (ListHandle.Item*) (*((int*) numPtr));
@@ -1454,7 +1454,7 @@ internal partial class Module1
                 DeviceMap.Entry* numPtr2 = (DeviceMap.Entry*) (*((int*) ((byte*) numPtr + 8)));
                 if (numPtr2 != null)
                 {
-                    vj(numPtr2);
+                    FreeEntry(numPtr2);
                     delete((void*) numPtr2);
                 }
                 numPtr = (ListHandle.Item*) (*((int*) numPtr));
@@ -1468,7 +1468,7 @@ internal partial class Module1
     {
         if (@object != null)
         {
-            vj(@object);
+            FreeEntry(@object);
             delete((void*) @object);
         }
     }

@@ -8,6 +8,6 @@ internal struct NPT_HttpUrl
 	public unsafe static void Release(NPT_HttpUrl* url)
 	{
 		// The URL is released by treating it as an NPT_Url.
-		Module1.pm((NPT_Url*)url);
+		Module1.DestroyUrl((NPT_Url*)url);
 	}
 }

@@ -96,7 +96,7 @@ internal partial class Module1
     /// <summary>
     /// NPT_Url destructor: frees the scheme, host, path, query and fragment.
     /// </summary>
-    internal static unsafe void pm(NPT_Url* b)
+    internal static unsafe void DestroyUrl(NPT_Url* b)
     {
         FreeStringBuffer((NPT_String*) ((byte*) b + 4));
         FreeStringBuffer((NPT_String*) ((byte*) b + 12));
@@ -108,7 +108,7 @@ internal partial class Module1
     /// <summary>
     /// Appends a copy of url to the list.
     /// </summary>
-    internal static unsafe int tb(UrlList* b, NPT_HttpUrl* url)
+    internal static unsafe int AddUrl(UrlList* b, NPT_HttpUrl* url)
     {
         UrlList.Item* item = (UrlList.Item*) @new(48);
         ClearBlock(item, 48);

@@ -38,7 +38,7 @@ public unsafe class RuleTests
         Module1.ClearBlock(entry, 24);
         Module1.CopyString(Module1.GetEntryKey(entry), key);
         Module1.SetEntryValue(entry, &info);
-        Module1.vr(Module1.GetDeviceEntries(map), &entry);
+        Module1.AddEntryItem(Module1.GetDeviceEntries(map), &entry);
 
         JALNETIX_USBController.DeviceInfo* found = null;
         Assert.Equal(0, Module1.GetDeviceInfo(map, key, &found));
@@ -110,6 +110,6 @@ public unsafe class RuleTests
     [InlineData(4763, false)]
     public void AppPortsAre4752To4762(int port, bool inRange)
     {
-        Assert.Equal(inRange, Module1.IsWinLoaderExitCode(port));
+        Assert.Equal(inRange, Module1.IsDeviceAppPort(port));
     }
 }

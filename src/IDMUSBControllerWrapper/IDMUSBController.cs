@@ -44,7 +44,7 @@ namespace IDMUSBControllerWrapper
             {
                 return;
             }
-            Module1.tv(controller);
+            Module1.UnsubscribeUsbMux(controller);
             Module1.ClearDeviceMap((DeviceMap*) controller);
             ManagedDeviceDelegateWrapper* wrapper = (ManagedDeviceDelegateWrapper*) Module1.GetControllerDelegate(controller);
             Module1.FreeControllerHandle((ControllerRoot*) ((byte*) wrapper + 4));
@@ -70,7 +70,7 @@ namespace IDMUSBControllerWrapper
         public unsafe void abort()
         {
             Console.WriteLine("Calling IDMUSBController::abort");
-            Module1.tv(this.m_controller);
+            Module1.UnsubscribeUsbMux(this.m_controller);
         }
 
         public IDMUSBControllerDelegate controllerDelegate
