@@ -883,7 +883,7 @@ internal partial class Module1
     {
         if (user_data != null)
         {
-            HandleUsbMuxEvent((JALNETIX_USBController*) user_data, (void*) @event);
+            HandleUsbMuxEvent((JALNETIX_USBController*) user_data, @event);
         }
     }
 

@@ -83,8 +83,7 @@ namespace ShutdownHooks
                 {
                     // The enumerator is disposed only if it implements IDisposable, and this
                     // happens even when a handler throws.
-                    IEnumerator enumerator2 = enumerator;
-                    IDisposable disposable = enumerator2 as IDisposable;
+                    IDisposable disposable = enumerator as IDisposable;
                     if (disposable != null)
                     {
                         disposable.Dispose();
