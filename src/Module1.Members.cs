@@ -123,8 +123,8 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Reserves room for count items: the items move to a larger allocation, copied with CopyAppInfo, and
-    /// the old ones are destroyed and deleted.
+    /// Reserves room for count items: the items move to a larger allocation, copied with
+    /// CopyAppInfo, and the old ones are destroyed and deleted.
     /// </summary>
     internal static unsafe int ReserveAppInfos(AppInfoArray* b, uint count)
     {
